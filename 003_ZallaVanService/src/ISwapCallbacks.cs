@@ -1,0 +1,15 @@
+namespace ZallaVan.Service;
+
+/// <summary>
+/// Result callbacks a <see cref="ISwapWorker"/> invokes against its owning room. The worker itself
+/// never touches the watchdog or protocol — it only reports outcomes.
+/// </summary>
+public interface ISwapCallbacks
+{
+    /// <summary>
+    /// OnSwapPrepared comes before at most one of completed or failed.
+    /// </summary>
+    void OnSwapPrepared(string commitId);
+    void OnSwapCompleted(string commitId);
+    void OnSwapFailed(string commitId, SwapFailure failure);
+}
