@@ -12,6 +12,6 @@ public sealed record LicenseSnapshot(
     int UsedSeats,
     DateTimeOffset? ExpiresUtc,
     int DaysRemaining,
-    bool IsTrial,
-    string? InvalidReason
+    bool IsTrial = false,
+    string? InvalidReason = null
 );

@@ -14,16 +14,16 @@ public sealed record CellUpdate(
 {
     public bool IsValid(out string? error)
     {
-        // Both ends of the range are inclusive, so row 1 and MaxRow pass while 0 fails.
-        if (Row < 1 || Row > ExcelGridLimits.MaxRow)
+        // Both ends of the range are inclusive, so row 1 and MaxRows pass while 0 fails.
+        if (Row < 1 || Row > ExcelBounds.MaxRows)
         {
-            error = $"Row {Row} is outside Excel bounds 1..{ExcelGridLimits.MaxRow}.";
+            error = $"Row {Row} is outside Excel bounds 1..{ExcelBounds.MaxRows}.";
             return false;
         }
 
-        if (Col < 1 || Col > ExcelGridLimits.MaxCol)
+        if (Col < 1 || Col > ExcelBounds.MaxColumns)
         {
-            error = $"Column {Col} is outside Excel bounds 1..{ExcelGridLimits.MaxCol}.";
+            error = $"Column {Col} is outside Excel bounds 1..{ExcelBounds.MaxColumns}.";
             return false;
         }
 

@@ -12,4 +12,4 @@ public sealed record CommitReadyResponse(
     CommitOutcome Outcome,
     long AuthoritativeLayoutVersion,
     long AuthoritativeSeq,
-    string UserSummary);
+    string? UserSummary = null);

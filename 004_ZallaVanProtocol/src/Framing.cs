@@ -69,7 +69,7 @@ public static class FrameReader
         var typeByte = header[0];
         // The type is checked before the length so a stray byte fails fast instead of triggering a
         // large read.
-        if (typeByte != (byte)FrameType.Json && typeByte != (byte)FrameType.Tsv)
+        if (typeByte != (byte)FrameType.Json && typeByte != (byte)FrameType.Heartbeat)
         {
             throw new FrameException($"Unknown frame type 0x{typeByte:X2}.");
         }
@@ -95,7 +95,7 @@ public static class FrameReader
     {
         byte typeByte = header[0];
 
-        if (typeByte != (byte)FrameType.Json && typeByte != (byte)FrameType.Tsv)
+        if (typeByte != (byte)FrameType.Json && typeByte != (byte)FrameType.Heartbeat)
         {
             throw new FrameException($"Unknown frame type 0x{typeByte:X2}.");
         }

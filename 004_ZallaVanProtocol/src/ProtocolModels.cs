@@ -11,7 +11,7 @@ public sealed class ProtocolException(string message) : Exception(message);
 public sealed record ProtocolError(
     string Code,
     string Message,
-    bool IsRetryable);
+    bool IsRetryable = false);
 
 /// <summary>
 /// Payload and Error are mutually exclusive; both null is allowed for a method with no data.

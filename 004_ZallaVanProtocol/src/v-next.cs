@@ -3,19 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace ZallaVan.Protocol;
 
-/// <summary>
-/// Members carry implicit values starting at 0; inserting or reordering changes any numerically
-/// serialized value.
-/// </summary>
-public enum CellValueKind
-{
-    Null,
-    Number,
-    String,
-    Bool,
-    Error
-}
-
 public sealed record CommitCompletedEvent(
     string RoomKey,
     long NewLayoutVersion,
@@ -54,6 +41,10 @@ public enum FrameType : byte
     Heartbeat = 3
 }
 
+/// <summary>
+/// Outcomes travel as their names, like CellValueKind, so both ends agree by name.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter<CommitOutcome>))]
 public enum CommitOutcome
 {
     Accepted,
@@ -61,7 +52,16 @@ public enum CommitOutcome
     Conflict,
     ValidationFailed,
     AccessDenied,
-    Busy
+    Busy,
+    Saved,
+    Saving,
+    Swapping,
+    Restartable,
+    ConfirmedNoEffect,
+    InvalidRequest,
+    NeedsRecovery,
+    Rejected,
+    RollbackToGeneration
 }
 
 public static class ExcelBounds
