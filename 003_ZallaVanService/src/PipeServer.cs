@@ -253,8 +253,8 @@ public sealed class PipeServer
             if (first.Type == FrameType.Heartbeat)
             {
                 // A heartbeat can be the first frame on the stream; answer it before the inbound loop.
-                Heartbeat.Validate(ref first);
-                if (Heartbeat.IsPing(ref first))
+                Heartbeat.Validate(in first);
+                if (Heartbeat.IsPing(in first))
                 {
                     connection.Send(OutboundItem.HeartbeatPong);
                 }
@@ -345,8 +345,8 @@ public sealed class PipeServer
 
             if (frame.Type == FrameType.Heartbeat)
             {
-                Heartbeat.Validate(ref frame);
-                if (Heartbeat.IsPing(ref frame))
+                Heartbeat.Validate(in frame);
+                if (Heartbeat.IsPing(in frame))
                 {
                     connection.Send(OutboundItem.HeartbeatPong);
                 }

@@ -59,7 +59,7 @@ public sealed class RoomActor : ISwapCallbacks
         && _state.Swap is { } swap
         && _clock.GetUtcNow() - swap.StartedAt >= TimeSpan.FromSeconds(_config.SwapTimeoutSeconds);
 
-    /// <summary>Creates a brand-new room: empty dedup/ops, layout 0, and a ROOM journal header.</summary>
+    /// <summary>Creates a brand-new room: empty dedup/ops, layout 1, and a ROOM journal header.</summary>
     public static RoomActor CreateNew(string roomKey, RoomJournal journal, IFileStore files, ServiceConfig? config = null, TimeProvider? clock = null)
     {
         // A new room writes its ROOM header first, so any bytes already in the journal would end
@@ -75,9 +75,9 @@ public sealed class RoomActor : ISwapCallbacks
         // With no canonical file yet, the base hash is empty and the header records it that way.
         var baseSha = File.Exists(files.CanonicalPath) ? files.ComputeSha256(files.CanonicalPath) : string.Empty;
         actor._state.BaseFileSha256 = baseSha;
-        // The header is always the first line, at layout 0 and snapshot seq 0, with no chained
+        // The header is always the first line, at layout 1 and snapshot seq 0, with no chained
         // shift history.
-        journal.Append(RoomHeaderJournalLine.For(actor._state.CurrentLayoutVersion, 0, baseSha, shiftHistoryChained: false));
+        journal.Append(RoomHeaderJournalLine.For(actor._state.CurrentLayoutVersion, 0, baseSha, canonicalFileStale: false));
         return actor;
     }
 
@@ -287,8 +287,8 @@ public sealed class RoomActor : ISwapCallbacks
         }
         return new CatchUpResponse(
             _roomKey, _state.CurrentLayoutVersion, _state.CurrentSeq, _state.BaseFileSha256, ActiveEditorCount,
-            RequiresWholeFileFallback: request.LastSeenLayoutVersion < _state.CurrentLayoutVersion || request.LastSeenSeq < _state.BaseSnapshotSeq,
-            MoreOpsAvailable: page.Count < pending.Count,
+            ReloadRequired: request.LastSeenLayoutVersion < _state.CurrentLayoutVersion || request.LastSeenSeq < _state.BaseSnapshotSeq,
+            HasMore: page.Count < pending.Count,
             Ops: page.ToArray(),
             BaseSnapshotSeq: _state.BaseSnapshotSeq);
     }
@@ -362,7 +362,7 @@ public sealed class RoomActor : ISwapCallbacks
             OldBaseFileSha256 = _state.BaseFileSha256,
             StartedAt = _clock.GetUtcNow(),
         };
-        return new CommitDecision(CommitOutcome.Saved, null);
+        return new CommitDecision(CommitOutcome.Swapping, null);
     }
 
     /// <summary>
@@ -381,8 +381,8 @@ public sealed class RoomActor : ISwapCallbacks
             swap.CommitId,
             _files.StagedPathFor(swap.CommitId),
             swap.Request.StagedFileSha256,
-            IsTailExtend: swap.Request.IsCheckpoint && !swap.Request.ShiftsCells,
-            RetainedOps: _state.LiveOps.Where(op => op.Seq <= swap.Request.SnapshotSeq).ToList());
+            ValidateDimensions: swap.Request.IsCheckpoint && !swap.Request.ShiftsCells,
+            OpsForValidation: _state.LiveOps.Where(op => op.Seq <= swap.Request.SnapshotSeq).ToList());
     }
 
     /// <summary>
@@ -538,8 +538,8 @@ public sealed class RoomActor : ISwapCallbacks
         // whether ops past the snapshot sequence remain.
         try
         {
-            // shiftHistoryChained is true only when ops past the snapshot survive the rewrite.
-            _journal.Rewrite(RoomHeaderJournalLine.For(newLayout, snapshotSeq, newBaseSha, shiftHistoryChained: _state.CurrentSeq > snapshotSeq, shiftHistory: shiftHistory.ToArray()), snapshotSeq);
+            // canonicalFileStale is true only when ops past the snapshot survive the rewrite.
+            _journal.Rewrite(RoomHeaderJournalLine.For(newLayout, snapshotSeq, newBaseSha, canonicalFileStale: _state.CurrentSeq > snapshotSeq, shiftHistory: shiftHistory.ToArray()), snapshotSeq);
         }
         catch
         {

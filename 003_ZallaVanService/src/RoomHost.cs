@@ -75,7 +75,7 @@ public sealed class RoomHost : IDisposable
         // impersonation, where early-failure paths see the CLIENT identity.
         string canonical;
         try { canonical = ShareEnforcement.CanonicalLocalPath(join.ShareName, join.RelativePath); }
-        catch (Exception ex) { _log.Warning(5011, $"join refused: {ex.Message}"); error = new ProtocolError("NotEnabled", "path not eligible", Retryable: false); return null; }
+        catch (Exception ex) { _log.Warning(5011, $"join refused: {ex.Message}"); error = new ProtocolError("NotEnabled", "path not eligible", IsRetryable: false); return null; }
         PipeServer.Trace($"host: canonical={canonical}");
         var refusal = ShareEnforcement.Check(join.ShareName, join.RelativePath, canonical,
             EnabledPaths, RequireCachingModeNone);
@@ -86,7 +86,7 @@ public sealed class RoomHost : IDisposable
         }
         if (!File.Exists(canonical))
         {
-            error = new ProtocolError("NotEnabled", "workbook not found", Retryable: false);
+            error = new ProtocolError("NotEnabled", "workbook not found", IsRetryable: false);
             return null;
         }
         if (accessCheck is not null)
@@ -94,12 +94,12 @@ public sealed class RoomHost : IDisposable
             var access = accessCheck(canonical);
             if (access == NtfsAccessLevel.None)
             {
-                error = new ProtocolError("AccessDenied", "NTFS access denied for workbook", Retryable: false);
+                error = new ProtocolError("AccessDenied", "NTFS access denied for workbook", IsRetryable: false);
                 return null;
             }
             if (access == NtfsAccessLevel.ReadOnly)
             {
-                error = new ProtocolError("ReadOnlyFallback", "user has read-only NTFS access; open in plain Excel", Retryable: false);
+                error = new ProtocolError("ReadOnlyFallback", "user has read-only NTFS access; open in plain Excel", IsRetryable: false);
                 return null;
             }
         }
@@ -121,7 +121,7 @@ public sealed class RoomHost : IDisposable
             {
                 if (!existing.Actor.CanAcceptClient(join.ClientInstanceId))
                 {
-                    error = new ProtocolError("RateLimited", "room editor limit reached", Retryable: true);
+                    error = new ProtocolError("RateLimited", "room editor limit reached", IsRetryable: true);
                     return null;
                 }
                 onAcquired?.Invoke(existing);
@@ -129,7 +129,7 @@ public sealed class RoomHost : IDisposable
             }
             if (_rooms.Count >= _config.MaxActiveRooms)
             {
-                error = new ProtocolError("NotEnabled", "server room limit reached", Retryable: true);
+                error = new ProtocolError("NotEnabled", "server room limit reached", IsRetryable: true);
                 return null;
             }
 
@@ -173,7 +173,7 @@ public sealed class RoomHost : IDisposable
 
     private ProtocolError LicenseDenialError(ZallaVan.Licensing.JoinDenialReason reason, bool preExisting)
     {
-        if (reason == ZallaVan.Licensing.JoinDenialReason.TableFull)
+        if (reason == ZallaVan.Licensing.JoinDenialReason.LimitReached)
         {
             var fallback = preExisting
                 ? "For now you can open the file in read-only mode."
@@ -181,11 +181,11 @@ public sealed class RoomHost : IDisposable
             var message = "ZallaVan license limit reached. Please try again later after some users have closed " +
                           "out, or purchase additional concurrency seats. " + fallback;
             // What the client sees.
-            return new ProtocolError("LicenseLimitReached", message, Retryable: false);
+            return new ProtocolError("LicenseLimitReached", message, IsRetryable: false);
         }
         var expiredMessage = "Your organization's ZallaVan license has expired, or is not valid for this server. " +
                              "Please notify your IT administrator to renew the license.";
-        return new ProtocolError("LicenseExpired", expiredMessage, Retryable: false);
+        return new ProtocolError("LicenseExpired", expiredMessage, IsRetryable: false);
     }
 
     private ProtocolError RefusalError(ActivationRefusal refusal, string shareName, string canonical)
@@ -194,10 +194,10 @@ public sealed class RoomHost : IDisposable
         {
             case ActivationRefusal.ShareCachingEnabled:
                 _log.Warning(5010, $"room refused on share {shareName}: client-side caching enabled. Run: Set-SmbShare -Name {shareName} -CachingMode None");
-                return new ProtocolError("ShareCachingEnabled", "share " + shareName + " has client-side caching enabled", Retryable: false);
+                return new ProtocolError("ShareCachingEnabled", "share " + shareName + " has client-side caching enabled", IsRetryable: false);
             default:
                 _log.Info(5011, $"room refused: {refusal} for {canonical}");
-                return new ProtocolError("NotEnabled", "path not enabled for ZallaVan", Retryable: false);
+                return new ProtocolError("NotEnabled", "path not enabled for ZallaVan", IsRetryable: false);
         }
     }
 
@@ -234,9 +234,9 @@ public sealed class RoomHost : IDisposable
                 room.OnActor("evict-and-unlock", () =>
                 {
                     if (room.HasConnectedClients || room.Actor.ActiveEditorCount > 0 || room.Actor.CanonicalFileStale ||
-                        room.Actor.Quarantined || room.Actor.Phase != RoomPhase.Ready) return;
+                        room.Actor.Quarantined || room.Actor.Phase != RoomPhase.Idle) return;
                     // Deactivate disposes the file: every handle — own and the journal's —
-                    // and the mapping are released. Nothing references the room at Ready.
+                    // and the mapping are released. Nothing references the room at Idle.
                     room.Locks.Deactivate(room.CanonicalPath);
                     DeleteOrphanStagedFiles(room, room.RoomKey);
                     canEvict = true;
@@ -303,7 +303,7 @@ public sealed class RoomJournal
 
     public RoomJournal(string path, long maxBytes)
     {
-        _path = Path.GetFullPath(path);
+        _path = System.IO.Path.GetFullPath(path);
         _maxBytes = maxBytes;
     }
 
@@ -439,14 +439,14 @@ public sealed record RoutedEnvelope(string ClientInstanceId, ProtocolEnvelope En
 /// submitted them.
 /// </summary>
 public sealed record DispatchResult(
-    ProtocolEnvelope Reply,
+    ProtocolEnvelope? Reply,
     IReadOnlyList<ProtocolEnvelope> Broadcasts,
     SwapJob? SwapJob = null,
     bool RoomEvicted = false);
 
 /// <summary>Result of the actor's completion handler. The pipe layer fans out and rejects stale held work.</summary>
 public sealed record SwapDispatchResult(
-    ProtocolEnvelope CommitterReply,
+    ProtocolEnvelope? CommitterReply,
     IReadOnlyList<ProtocolEnvelope> Broadcasts,
     IReadOnlyList<RoutedEnvelope> HeldRejections,
     bool Quarantined = false);

@@ -91,7 +91,7 @@ public sealed class RoomMessageHandler
         RequireClient(request.ClientInstanceId);
         // JoinRoom carries no room key, so only the client identity can be checked before the room
         // key is known to the client.
-        return new DispatchResult(Reply("JoinRoom", _actor.Join()), [], SwapJob: null, Evicted: false);
+        return new DispatchResult(Reply("JoinRoom", _actor.Join()), [], SwapJob: null, RoomEvicted: false);
     }
 
     private DispatchResult ClientReady(ClientReadyNotice notice)
@@ -152,7 +152,7 @@ public sealed class RoomMessageHandler
     private DispatchResult CatchUp(string method, CatchUpRequest request)
     {
         RequireRoomAndClient(request.RoomKey, request.ClientInstanceId);
-        return new DispatchResult(Reply(method, _actor.CatchUp(request)), [], SwapJob: null, Evicted: false);
+        return new DispatchResult(Reply(method, _actor.CatchUp(request)), [], SwapJob: null, RoomEvicted: false);
     }
 
     private DispatchResult SubmitCellOp(ProtocolEnvelope request, SubmitCellOpRequest op)
@@ -164,7 +164,7 @@ public sealed class RoomMessageHandler
         {
             // Nothing is sent now, not even an ack; the answer comes as a routed rejection from
             // ToDispatch once the swap settles.
-            return new DispatchResult(null, [], SwapJob: null, Evicted: false);
+            return new DispatchResult(null, [], SwapJob: null, RoomEvicted: false);
         }
 
         // An op that is acked but not broadcast, such as a duplicate, still answers its sender.
@@ -186,10 +186,10 @@ public sealed class RoomMessageHandler
             // The dequeue must follow the Swapping decision from the same CommitReady call, so the
             // job handed to the host is the one this commit queued.
             return new DispatchResult(
-                Ack: null,
-                Responses: [],
+                Reply: null,
+                Broadcasts: [],
                 SwapJob: _actor.DequeueSwapJob(),
-                Evicted: false);
+                RoomEvicted: false);
         }
 
         return new DispatchResult(Reply(request.Method, decision.Response), [], null, false);

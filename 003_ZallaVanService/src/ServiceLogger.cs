@@ -99,7 +99,7 @@ public sealed class EventLogLicenseAuditor : ILicenseAuditor
     {
         switch (level)
         {
-            case LicenseAuditLevel.Information: _log.Info(eventId, message); break;
+            case LicenseAuditLevel.Info: _log.Info(eventId, message); break;
             case LicenseAuditLevel.Warning: _log.Warning(eventId, message); break;
             // Any level other than Information or Warning, including values not defined in the
             // enum, is logged as an error.

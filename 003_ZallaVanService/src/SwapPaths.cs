@@ -1,3 +1,5 @@
+using ZallaVan.Protocol;
+
 namespace ZallaVan.Service;
 
 /// <summary>Failure categories for the final save-boundary swap.</summary>

@@ -13,6 +13,7 @@ internal static class Win32
     public const uint ReplacefileIgnoreMergerrors = 0x00000002;
     public const uint ReplacefileIgnoreUnavailable = 0x00000004;
 
+    public const uint InvalidFileAttributes = uint.MaxValue;
     public const uint FileAttributeReadonly = 0x00000001;
     public const uint FileAttributeReparsePoint = 0x00000400;
 

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using Win32 = ZallaVan.Service.NativeMethods;
 
 namespace ZallaVan.Service;
 
@@ -82,16 +81,16 @@ public sealed class WindowsFileStore : IFileStore
         // is read-only, so clear +R around the replace and restore it after.
         // The file's current read-only state is read fresh from disk, and the
         // restore is bounded-retried on a fresh read.
-        uint before = NativeMethods.GetFileAttributesW(CanonicalPath);
+        uint before = Win32.GetFileAttributesW(CanonicalPath);
         // If the attribute read fails, the file is treated as not read-only and nothing is
         // cleared.
-        bool cleared = before != NativeMethods.InvalidFileAttributes
-            && (before & NativeMethods.FILE_ATTRIBUTE_READONLY) != 0;
+        bool cleared = before != Win32.InvalidFileAttributes
+            && (before & Win32.FileAttributeReadonly) != 0;
         // The flag is also restored while the sharing lock or the queue pin
         // is held.
         bool restoreFlag = cleared || _locks.LockPresent || _locks.PinOpen;
-        if (cleared && !NativeMethods.SetFileAttributesW(
-                CanonicalPath, before & ~NativeMethods.FILE_ATTRIBUTE_READONLY))
+        if (cleared && !Win32.SetFileAttributesW(
+                CanonicalPath, before & ~Win32.FileAttributeReadonly))
             Win32.ThrowWin32("SetFileAttributes(clear +R)");
         try
         {
@@ -106,7 +105,7 @@ public sealed class WindowsFileStore : IFileStore
                     // Cancellation is re-checked before each attempt.
                     ct.ThrowIfCancellationRequested();
                     // Returning true leaves the retry loop; the lambda's result is not used here.
-                    if (Win32.ReplaceFileW(CanonicalPath, staged, null, NativeMethods.REPLACEFILE_IGNORE_MERGE_ERRORS, 0, 0)) return true;
+                    if (Win32.ReplaceFileW(CanonicalPath, staged, null, Win32.ReplacefileIgnoreMergerrors, 0, 0)) return true;
                     // Sampled immediately at the failing call, before anything
                     // below can clobber the thread-local error code.
                     int err = Marshal.GetLastWin32Error();
@@ -136,12 +135,12 @@ public sealed class WindowsFileStore : IFileStore
                 // Four tries with 25, 50, 75 and 100 ms pauses between them, about 250 ms in all.
                 for (int i = 0; i < 4; i++)
                 {
-                    uint after = NativeMethods.GetFileAttributesW(CanonicalPath);
-                    if (after != NativeMethods.InvalidFileAttributes
-                        && (after & NativeMethods.FILE_ATTRIBUTE_READONLY) != 0)
+                    uint after = Win32.GetFileAttributesW(CanonicalPath);
+                    if (after != Win32.InvalidFileAttributes
+                        && (after & Win32.FileAttributeReadonly) != 0)
                     { restored = true; break; }   // unchanged (+R survived) or already restored
-                    if (after != NativeMethods.InvalidFileAttributes
-                        && NativeMethods.SetFileAttributesW(CanonicalPath, after | NativeMethods.FILE_ATTRIBUTE_READONLY))
+                    if (after != Win32.InvalidFileAttributes
+                        && Win32.SetFileAttributesW(CanonicalPath, after | Win32.FileAttributeReadonly))
                     { restored = true; break; }
                     Thread.Sleep(25 * (i + 1));
                 }

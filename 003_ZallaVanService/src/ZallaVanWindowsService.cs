@@ -7,28 +7,41 @@ namespace ZallaVan.Service;
 public sealed class ZallaVanWindowsService : ServiceBase
 {
     public const string ServiceNameConst = "ZallaVanService";
-    private RoomHost? _host;
-    private PipeServer? _pipe;
-    private AdminPipeServer? _adminPipe;
-    private ZallaVan.Licensing.LicenseManager? _licenses;
-    private NetFileEnumMonitor? _monitor;
-    private readonly EventLogWriter _log = new();
+    private readonly ServiceComponents _components;
 
     public ZallaVanWindowsService()
     {
         ServiceName = ServiceNameConst;
         CanShutdown = true;
         CanStop = true;
+        var log = new EventLogWriter();
+        _components = new ServiceComponents(log, new EventLogLicenseAuditor(log));
     }
 
-    protected override void OnStart(string[] args)
+    protected override void OnStart(string[] args) => _components.Start();
+
+    protected override void OnStop() => _components.Stop();
+}
+
+/// <summary>The components the service starts and stops, with their logging sinks; the
+/// interactive start runs them without the service manager, logging to the console.</summary>
+internal sealed class ServiceComponents(IEventLogger log, ZallaVan.Licensing.ILicenseAuditor auditor)
+{
+    private RoomHost? _host;
+    private PipeServer? _pipe;
+    private AdminPipeServer? _adminPipe;
+    private ZallaVan.Licensing.LicenseManager? _licenses;
+    private NetFileEnumMonitor? _monitor;
+    private readonly IEventLogger _log = log;
+
+    public void Start()
     {
         var settings = ServiceSettings.Load(ServicePaths.ConfigJson);
         // The data directories are hardened before the licence manager and room host read or write
         // them.
         ServicePaths.EnsureDataDirsHardened(_log);
         _licenses = new ZallaVan.Licensing.LicenseManager(
-            ServicePaths.Root, new EventLogLicenseAuditor(_log),
+            ServicePaths.Root, auditor,
             null, null, true);
         // This evaluates once so licence state exists before any room or admin request reads it.
         _licenses.Evaluate(); // prime state
@@ -54,7 +67,7 @@ public sealed class ZallaVanWindowsService : ServiceBase
             $"ZallaVan service started; {settings.EnabledPaths.Length} enabled path(s); pipe {"ZallaVan"}; admin pipe {AdminPipeServer.PipeName}.");
     }
 
-    protected override void OnStop()
+    public void Stop()
     {
         // The pipes stop first so no new requests arrive while the monitor and host are being
         // disposed.
