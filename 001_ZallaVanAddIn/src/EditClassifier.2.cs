@@ -2,8 +2,6 @@ using System;
 
 namespace ZallaVan.AddIn;
 
-public enum EditPath { None, LiveCellOp, NonShiftingCheckpoint, ShiftingCheckpoint }
-
 public readonly record struct EditObservation(
     int SheetIndex,
     bool SheetMembershipChanged,

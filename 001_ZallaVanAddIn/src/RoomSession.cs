@@ -30,7 +30,7 @@ public sealed partial class RoomSession : IDisposable
         [2007] = "#DIV/0!",
         [2015] = "#VALUE!",
         [2023] = "#REF!",
-        [2025] = "#NAME?",
+        [2029] = "#NAME?",
         [2036] = "#NUM!",
         [2042] = "#N/A",
     };
@@ -1484,8 +1484,8 @@ public sealed partial class RoomSession : IDisposable
                     object? newValue = value.Kind switch
                     {
                         CellValueKind.Number when value.NumberValue is { } number => number,
-                        CellValueKind.Boolean when value.BoolValue is { } boolean => boolean,
-                        CellValueKind.Text when value.StringValue is { } text => CellTextEscaper.FormatStringForValue2(text, update.NumberFormat),
+                        CellValueKind.Bool when value.BoolValue is { } boolean => boolean,
+                        CellValueKind.String when value.StringValue is { } text => CellTextEscaper.FormatStringForValue2(text, update.NumberFormat),
                         CellValueKind.Error => value.StringValue ?? "#VALUE!",
                         _ => null,
                     };

@@ -169,8 +169,8 @@ public sealed class ZallaVanConnection : IDisposable
                 Volatile.Write(ref _lastFrameTicks, Environment.TickCount64);
                 if (frame.Type == FrameType.Heartbeat)
                 {
-                    Heartbeat.Validate(ref frame);
-                    if (Heartbeat.IsPing(ref frame))
+                    Heartbeat.Validate(in frame);
+                    if (Heartbeat.IsPing(in frame))
                     {
                         lock (_writeLock) Heartbeat.WritePong(_pipe);
                     }
