@@ -1,7 +1,11 @@
+using System.IO.Pipes;
 using System.Linq;
+using System.Security.Principal;
 using ZallaVan.Protocol;
 
 namespace ZallaVan.Service;
+
+public enum RoomPhase { Idle, Swapping }
 
 /// <summary>
 /// The per-room orchestrator (DESIGN.md s.5.1): owns the room's state machine (s.5.2), journal,
