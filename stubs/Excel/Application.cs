@@ -21,7 +21,6 @@ public class Application
         if (SynchronizationContext.Current is null)
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         MainThread = SynchronizationContext.Current!;
-        MainThreadId = Environment.CurrentManagedThreadId;
         Workbooks = new Workbooks(this);
         Latest = this;
     }
@@ -31,8 +30,6 @@ public class Application
 
     /// <summary>Excel's main thread, captured when the Application was created.</summary>
     internal SynchronizationContext MainThread { get; }
-
-    public int MainThreadId { get; }
 
     /// <summary>False while Excel is in a modal state (a dialog, cell edit mode); the host sets it to play one.</summary>
     public bool Ready { get; set; } = true;

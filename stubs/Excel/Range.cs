@@ -1,5 +1,4 @@
 // Stands in for an Excel range (Microsoft.Office.Interop.Excel.Range and Areas).
-using System.Collections;
 using System.Globalization;
 using System.Runtime.InteropServices;
 
@@ -48,7 +47,7 @@ internal readonly struct Area
 /// unsaved and SheetChange is raised (while events are enabled). There is no calculation engine: a formula cell
 /// keeps the value it was loaded with, none when it was written here.
 /// </summary>
-public class Range : IEnumerable
+public class Range
 {
     private enum CountBy { Cells, Rows, Columns }
 
@@ -72,8 +71,6 @@ public class Range : IEnumerable
     internal IReadOnlyList<Area> AreaList { get; }
 
     public Worksheet Worksheet { get; }
-    public object Parent => Worksheet;
-    public Application Application => Worksheet.Application;
 
     public int Row => AreaList[0].Row;
     public int Column => AreaList[0].Col;
@@ -89,7 +86,6 @@ public class Range : IEnumerable
     public Areas Areas => new(this);
     public Range Rows => new(Worksheet, AreaList, CountBy.Rows);
     public Range Columns => new(Worksheet, AreaList, CountBy.Columns);
-    public Range Cells => new(Worksheet, AreaList);
 
     /// <summary>The cell at a 1-based offset from the top-left cell of the range.</summary>
     public Range this[object RowIndex, object ColumnIndex] => new(Worksheet, new[]
@@ -153,9 +149,6 @@ public class Range : IEnumerable
         return true;
     }
 
-    public IEnumerator GetEnumerator() =>
-        Coordinates().Select(rc => new Range(Worksheet, new[] { new Area(rc.Row, rc.Col, 1, 1) })).GetEnumerator();
-
     private static object FormulaOf(CellData d) =>
         d.Formula ?? (d.Value is double n ? n.ToString("R", CultureInfo.InvariantCulture) : d.Value?.ToString() ?? "");
 
@@ -181,7 +174,7 @@ public class Range : IEnumerable
         foreach (var (row, col) in Coordinates())
             write(row, col, value is object[,] grid ? grid[grid.GetLowerBound(0) + row - a.Row, grid.GetLowerBound(1) + col - a.Col] : value);
         Worksheet.Workbook.Saved = false;
-        Worksheet.Application.RaiseSheetChange(Worksheet, this);
+        Worksheet.Workbook.Application.RaiseSheetChange(Worksheet, this);
     }
 
     /// <summary>Enters a value as Excel takes typed input: '=' starts a formula, a leading apostrophe keeps text as
@@ -210,16 +203,11 @@ public class Range : IEnumerable
 }
 
 /// <summary>The rectangles of a range.</summary>
-public class Areas : IEnumerable
+public class Areas
 {
     private readonly Range _range;
 
     internal Areas(Range range) => _range = range;
 
     public int Count => _range.AreaList.Count;
-
-    public Range this[int Index] => new(_range.Worksheet, new[] { _range.AreaList[Index - 1] });
-
-    public IEnumerator GetEnumerator() =>
-        _range.AreaList.Select(a => new Range(_range.Worksheet, new[] { a })).GetEnumerator();
 }

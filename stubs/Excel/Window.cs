@@ -1,5 +1,4 @@
 // Stands in for Excel's workbook windows (Microsoft.Office.Interop.Excel.Window and Windows).
-using System.Collections;
 
 namespace Microsoft.Office.Interop.Excel;
 
@@ -26,7 +25,7 @@ public class Window
 }
 
 /// <summary>The windows of a workbook (one here).</summary>
-public class Windows : IEnumerable
+public class Windows
 {
     private readonly List<Window> _windows;
 
@@ -36,6 +35,4 @@ public class Windows : IEnumerable
 
     /// <summary>1-based.</summary>
     public Window this[object Index] => _windows[Convert.ToInt32(Index) - 1];
-
-    public IEnumerator GetEnumerator() => _windows.GetEnumerator();
 }

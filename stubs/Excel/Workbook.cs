@@ -23,7 +23,6 @@ public class Workbook
     }
 
     public Application Application { get; }
-    public object Parent => Application;
 
     /// <summary>The path the workbook was opened from; a UNC or drive path is kept as given.</summary>
     public string FullName { get; }
@@ -91,8 +90,6 @@ public class Sheets : System.Collections.IEnumerable
     public Worksheet this[object Index] => Index is string name
         ? _sheets.First(ws => string.Equals(ws.Name, name, StringComparison.OrdinalIgnoreCase))
         : _sheets[Convert.ToInt32(Index) - 1];
-
-    internal int IndexOf(Worksheet sheet) => _sheets.IndexOf(sheet) + 1;
 
     public System.Collections.IEnumerator GetEnumerator() => _sheets.ToList().GetEnumerator();
 }

@@ -14,11 +14,6 @@ public class Workbooks : IEnumerable
 
     public int Count => _open.Count;
 
-    /// <summary>A 1-based index or a workbook name.</summary>
-    public Workbook this[object Index] => Index is string name
-        ? _open.First(wb => string.Equals(wb.Name, name, StringComparison.OrdinalIgnoreCase))
-        : _open[Convert.ToInt32(Index) - 1];
-
     /// <summary>
     /// Opens an .xlsx file, or returns the workbook already open under that full name. Raises WorkbookOpen, then
     /// WorkbookActivate, and lists the file in RecentFiles. The optional arguments are accepted and ignored.

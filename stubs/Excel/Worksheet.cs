@@ -27,15 +27,11 @@ public class Worksheet : _Worksheet
 
     /// <summary>The workbook that holds the sheet.</summary>
     public object Parent => Workbook;
-    public Application Application => Workbook.Application;
 
     public string Name { get; set; }
 
     /// <summary>The VBA code name; the file's code names are not read, so it is empty as for a sheet VBA never named.</summary>
     public string CodeName => string.Empty;
-
-    /// <summary>1-based tab position.</summary>
-    public int Index => Workbook.Worksheets.IndexOf(this);
 
     /// <summary>Every cell of the sheet; index it as Cells[row, column].</summary>
     public Range Cells => new(this, new[] { new Area(1, 1, MaxRows, MaxColumns) });
