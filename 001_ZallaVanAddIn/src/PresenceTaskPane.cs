@@ -54,7 +54,7 @@ public sealed class PresenceTaskPane : IDisposable
 
     public void Dispose()
     {
-        _form?.Close();
+        // Dispose alone: Close would go through FormClosing and count as the user's dismissal.
         _form?.Dispose();
         _form = null;
     }
