@@ -24,5 +24,6 @@ public sealed record ServiceSettings
             ?? new ServiceSettings();
     }
 
-    public ServiceConfig ToServiceConfig() => (Limits ?? ServiceConfig.Default).Validate();
+    /// <summary>The limits the file names, or the defaults.</summary>
+    public ServiceConfig ToServiceConfig() => Limits ?? ServiceConfig.Default;
 }

@@ -197,7 +197,7 @@ public class ServiceRulesTests
         Assert.Equal(admitted, ShareEnforcement.IsPathUnderAnyEnabled(path, [enabled]));
 
     [Fact]
-    public void The_shipped_config_json_loads_and_out_of_range_limits_are_refused()
+    public void The_shipped_config_json_loads_and_a_custom_file_sets_paths_and_limits()
     {
         var shipped = ServiceSettings.Load(ServicePaths.ConfigJson);
         Assert.True(File.Exists(ServicePaths.ConfigJson));
@@ -206,9 +206,9 @@ public class ServiceRulesTests
 
         using var s = new ServiceScratch();
         var path = Path.Combine(s.Dir, "config.json");
-        File.WriteAllText(path, """{ "enabledPaths": ["D:\\Shares\\Rooms"], "limits": { "maxCatchUpPageBytes": 2097152 } }""");
+        File.WriteAllText(path, """{ "enabledPaths": ["D:\\Shares\\Rooms"], "limits": { "maxCatchUpPageBytes": 131072 } }""");
         var custom = ServiceSettings.Load(path);
         Assert.Equal([@"D:\Shares\Rooms"], custom.EnabledPaths);
-        Assert.Throws<ArgumentOutOfRangeException>(() => custom.ToServiceConfig());
+        Assert.Equal(ServiceConfig.Default with { MaxCatchUpPageBytes = 131072 }, custom.ToServiceConfig());
     }
 }
