@@ -65,6 +65,9 @@ public sealed class BackupStore
             using (var dst = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None))
                 src.CopyTo(dst);
         }
+        // A plain copy keeps the source's write time; stamping the capture time makes List's and
+        // PruneAll's oldest-first order the capture order for both kinds of copy.
+        File.SetLastWriteTimeUtc(dest, DateTime.UtcNow);
         return dest;
     }
 
@@ -80,8 +83,10 @@ public sealed class BackupStore
     /// <summary>Full path of a specific registered backup file (or null).</summary>
     public string? RestoreSource(string roomKey, string backupFileName)
     {
-        // Rejecting separators and ".." keeps the resolved path inside the room directory.
-        if (backupFileName.Contains('/') || backupFileName.Contains('\\') || backupFileName.Contains(".."))
+        // Rejecting separators, ".." and rooted names (such as a drive-qualified "C:name") keeps
+        // the resolved path inside the room directory.
+        if (backupFileName.Contains('/') || backupFileName.Contains('\\') || backupFileName.Contains("..")
+            || Path.IsPathRooted(backupFileName))
             return null;
         var candidate = Path.Combine(RoomDir(roomKey), backupFileName);
         return File.Exists(candidate) ? candidate : null;

@@ -111,6 +111,7 @@ public sealed class RoomActor : ISwapCallbacks
     /// <summary>Builds the JoinRoom response for the room's current state and presence.</summary>
     public JoinRoomResponse Join()
     {
+        var editors = ActiveEditorsSnapshot();
         return new JoinRoomResponse(
             _roomKey,
             _state.CurrentLayoutVersion,
@@ -118,11 +119,11 @@ public sealed class RoomActor : ISwapCallbacks
             _state.BaseFileSha256,
             _state.CurrentLayoutVersion,
             _state.CurrentSeq,
-            ActiveEditorCount,
+            editors.Count,
             _state.CanonicalFileStale,
             _state.CanonicalFileStale,
             null,
-            ActiveEditorsSnapshot());
+            editors);
     }
 
     /// <summary>Registers presence for a connected editor under its display name.</summary>
@@ -151,7 +152,12 @@ public sealed class RoomActor : ISwapCallbacks
         return new PresenceResult(PresenceSnapshot(), nowZero, autoCommit);
     }
 
-    private RoomPresenceEvent PresenceSnapshot() => new(_roomKey, ActiveEditorCount, ActiveEditorsSnapshot());
+    private RoomPresenceEvent PresenceSnapshot()
+    {
+        // The count is taken from the same snapshot as the list, so the two always agree.
+        var editors = ActiveEditorsSnapshot();
+        return new(_roomKey, editors.Count, editors);
+    }
 
     private IReadOnlyList<ActiveEditor> ActiveEditorsSnapshot()
     {

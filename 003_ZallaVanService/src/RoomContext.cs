@@ -434,6 +434,10 @@ public sealed class RoomContext : IDisposable
             catch { }
         }
         _actorThread.Join(TimeSpan.FromSeconds(5));
+        // Requests still queued when the actor stopped are cancelled rather than left pending.
+        foreach (var item in _work.GetConsumingEnumerable())
+            if (item is ActorWork.Request queued)
+                queued.ReplySource.TrySetCanceled();
         // Committers still waiting on an unresolved swap are cancelled rather than left pending.
         foreach (var entry in PendingCommitReplies)
         {

@@ -9,7 +9,7 @@ namespace ZallaVan.Service;
 /// OperatingSystem.IsWindows().</summary>
 internal static class Win32
 {
-    public const uint ReplacefileIgnoreAcls = 0x00000001;
+    public const uint ReplacefileIgnoreAcls = 0x00000004;
     public const uint ReplacefileIgnoreMergerrors = 0x00000002;
     public const uint ReplacefileIgnoreUnavailable = 0x00000004;
 

@@ -99,6 +99,23 @@ public class ServiceRoomTests
         Assert.False(r.Room.HasConnectedClients);
     }
 
+    [Fact]
+    public void A_request_still_queued_when_the_room_is_disposed_is_cancelled()
+    {
+        using var r = new ServiceRoom();
+        r.Connect("c1");
+        using var started = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        _ = Task.Run(() => r.Room.OnActor("busy", () => { started.Set(); release.Wait(); }));
+        started.Wait();
+        var queued = r.Room.DispatchAsync(ProtocolEnvelope.Create(Methods.CatchUp, new CatchUpRequest(r.RoomKey, "c1", 1, 0, 10)),
+            new AuthorIdentity("S-1-5-21-c1", @"CORP\c1"), "c1", CancellationToken.None);
+
+        using var timer = new Timer(_ => release.Set(), null, 1000, Timeout.Infinite);
+        r.Room.Dispose();
+        Assert.True(queued.IsCanceled);
+    }
+
     [Theory]
     [InlineData(false, true)]
     [InlineData(true, false)]
