@@ -38,7 +38,10 @@ public sealed class InFlightTracker
     /// <summary>Service ack: the op is applied and sequenced.</summary>
     public void Complete(string clientOpId)
     {
-        // Completing an unknown id removes nothing but still recomputes the watermark.
+        // Completing an unknown id removes nothing but still recomputes the watermark. With no
+        // assigned sequence to compare, a pin that had blocked a peer op leaves the gap unresolved.
+        if (_inFlight.Any(e => e.ClientOpId == clientOpId && e.BlockedPeerSeqs.Count > 0))
+            _hasUnresolvedAbortedSkip = true;
         _inFlight.RemoveAll(e => e.ClientOpId == clientOpId);
         RecomputeWatermark();
     }

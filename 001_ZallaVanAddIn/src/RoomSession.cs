@@ -2055,6 +2055,9 @@ public sealed partial class RoomSession : IDisposable
             {
             }
 
+            // The old workbook is gone: if the copy or reopen below fails, the next tick retries
+            // the swap instead of touching the closed workbook.
+            _workbook = null;
             CopyLatestBase(string.IsNullOrEmpty(baseSha) ? null : baseSha);
             _loadedBaseSha256 = baseSha;
             _workbook = _app.Workbooks.Open(LocalPath);

@@ -46,7 +46,7 @@ public class RulesInFlightTests
     }
 
     [Fact]
-    public void Abort_after_blocking_a_peer_leaves_an_unresolved_gap_until_a_reset()
+    public void Abort_or_Complete_after_blocking_a_peer_leaves_an_unresolved_gap_until_a_reset()
     {
         var t = new InFlightTracker();
         t.Register("free", new[] { new CellCoord(1, 9, 9) });
@@ -64,6 +64,13 @@ public class RulesInFlightTests
         Assert.False(t.HasUnresolvedSkippedGap);
         t.AdvanceLastApplied(9);
         Assert.Equal(9, t.LastAppliedSeq);
+
+        t.Register("acked", new[] { new CellCoord(1, 1, 1) });
+        t.RecordSkippedOverlap(Op(11, 1, (1, 1)));
+        t.Complete("acked");
+        Assert.True(t.HasUnresolvedSkippedGap);
+        t.AdvanceLastApplied(12);
+        Assert.Equal(10, t.LastAppliedSeq);
     }
 
     [Fact]
