@@ -39,11 +39,9 @@ public sealed class InFlightTracker
     public void Complete(string clientOpId)
     {
         // Completing an unknown id removes nothing but still recomputes the watermark. With no
-        // assigned sequence to compare, a pin that had blocked a peer op leaves the gap unresolved.
-        if (_inFlight.Any(e => e.ClientOpId == clientOpId && e.BlockedPeerSeqs.Count > 0))
-            _hasUnresolvedAbortedSkip = true;
-        _inFlight.RemoveAll(e => e.ClientOpId == clientOpId);
-        RecomputeWatermark();
+        // assigned sequence to compare, a pin that had blocked a peer op leaves the gap
+        // unresolved, so the op is released exactly as Abort releases it.
+        Abort(clientOpId);
     }
 
     /// <summary>
