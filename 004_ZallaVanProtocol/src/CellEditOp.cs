@@ -33,7 +33,7 @@ public sealed record CellEditOp(
         if (SheetIndex < 1) { error = $"SheetIndex {SheetIndex} must be >= 1."; return false; }
         // Caps a single frame at 10,000 cell updates; an empty list is rejected, so every
         // broadcast carries at least one change.
-        if (Updates is null || Updates.Count == 0 || Updates.Count > 10_000)
+        if (Updates is null || Updates.Count == 0 || Updates.Count > ExcelBounds.MaxUpdatesPerOp)
         { error = "Updates is null, empty, or exceeds limit."; return false; }
         for (int i = 0; i < Updates.Count; i++)
         {

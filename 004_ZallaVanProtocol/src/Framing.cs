@@ -4,8 +4,8 @@ namespace ZallaVan.Protocol;
 
 public class FrameException(string message) : Exception(message);
 /// <summary>
-/// The cap is 1048576 bytes, repeated as a literal in the writer and both readers, so they must
-/// change together.
+/// The message states the cap of FrameConstants.MaxPayloadBytes (1048576 bytes) that the writer
+/// and both readers check.
 /// </summary>
 public sealed class FrameSizeException(uint declaredLength) : FrameException(
     $"Frame payload of {declaredLength} bytes exceeds the 1048576-byte cap.")
@@ -27,14 +27,14 @@ public static class FrameWriter
     {
         // Checked before the header is written, so an oversized payload leaves nothing on the
         // stream.
-        if (payload.Length > 1048576)
+        if (payload.Length > FrameConstants.MaxPayloadBytes)
         {
             throw new FrameSizeException((uint)payload.Length);
         }
 
         // Header layout: one type byte, then the payload length as a little-endian uint32; a
-        // 300-byte payload gives 01? 2C 01 00 00 after the type byte.
-        Span<byte> header = stackalloc byte[5];
+        // 300-byte payload gives 2C 01 00 00 after the type byte.
+        Span<byte> header = stackalloc byte[FrameConstants.HeaderBytes];
         header[0] = (byte)type;
         BinaryPrimitives.WriteUInt32LittleEndian(header[1..], (uint)payload.Length);
 
@@ -55,7 +55,7 @@ public static class FrameReader
 {
     public static Frame ReadFrame(Stream input)
     {
-        Span<byte> header = stackalloc byte[5];
+        Span<byte> header = stackalloc byte[FrameConstants.HeaderBytes];
         input.ReadExactly(header);
         return ParseHeaderAndReadPayload(header, input);
     }
@@ -63,7 +63,7 @@ public static class FrameReader
     public static async ValueTask<Frame> ReadFrameAsync(Stream input, CancellationToken ct = default)
     {
         // A heap array is used because stackalloc spans cannot live across await.
-        var header = new byte[5];
+        var header = new byte[FrameConstants.HeaderBytes];
         await input.ReadExactlyAsync(header, ct).ConfigureAwait(false);
 
         var typeByte = header[0];
@@ -76,7 +76,7 @@ public static class FrameReader
 
         var declaredLength = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(1));
         // The cap is enforced before allocating, so a hostile length cannot force a 4 GB buffer.
-        if (declaredLength > 1048576u)
+        if (declaredLength > FrameConstants.MaxPayloadBytes)
         {
             throw new FrameSizeException(declaredLength);
         }
@@ -101,7 +101,7 @@ public static class FrameReader
         }
 
         var declaredLength = BinaryPrimitives.ReadUInt32LittleEndian(header[1..]);
-        if (declaredLength > 1048576u)
+        if (declaredLength > FrameConstants.MaxPayloadBytes)
         {
             throw new FrameSizeException(declaredLength);
         }
