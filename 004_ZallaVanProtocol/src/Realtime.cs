@@ -22,12 +22,12 @@ public sealed record RoomPresenceEvent(
 ///
 /// <para>Reconnect algorithm:</para>
 /// <list type="number">
-///   <item>Client drops off the SSE stream, holds <c>(LastSeenLayoutVersion, LastSeenSeq)</c>.</item>
+///   <item>Client loses its pipe connection, holds <c>(LastSeenLayoutVersion, LastSeenSeq)</c>.</item>
 ///   <item>Client calls catch-up with that pair.</item>
 ///   <item>If <c>CatchUpResponse.ReloadRequired == false</c>, client applies each op in
-///         order via <c>CellEditOp.ApplyToSheet</c> and resumes the SSE stream.</item>
+///         order and resumes reading the pipe.</item>
 ///   <item>If <c>CatchUpResponse.ReloadRequired == true</c>, client fetches a fresh
-///         <c>RoomHydrateResponse</c> and re-applies any in-flight local-only edits.</item>
+///         copy of the room's base file and re-applies any in-flight local-only edits.</item>
 /// </list>
 ///
 /// <para>See Specs/RealTimeEdits.md §7.3 + §6.5.</para>

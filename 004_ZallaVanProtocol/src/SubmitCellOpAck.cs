@@ -1,7 +1,7 @@
 namespace ZallaVan.Protocol;
 
 /// <summary>
-/// Ack for a SubmitCellOp action. Distinct from EditCommitResult — different frame kind,
+/// Ack for a SubmitCellOp action. Distinct from CommitReadyResponse — different frame kind,
 /// so clients can't accidentally conflate "your op was accepted" with "your commit-ready ack".
 /// </summary>
 public sealed record SubmitCellOpAck(

@@ -17,7 +17,7 @@ public sealed record SubmitCellOpRequest
     public string RoomKey { get; init; }
 
     /// <summary>
-    /// Client's stable per-instance identifier (matches the SSE connection
+    /// Client's stable per-instance identifier (matches the pipe connection
     /// and the server's connection registry).
     /// </summary>
     public string ClientInstanceId { get; init; }
@@ -40,7 +40,7 @@ public sealed record SubmitCellOpRequest
     public IReadOnlyList<CellUpdate> Updates { get; init; }
 
     /// <param name="RoomKey">Composite room key of the shared session.</param>
-    /// <param name="ClientInstanceId">Client's stable per-instance identifier (matches the SSE connection and the server's connection registry).</param>
+    /// <param name="ClientInstanceId">Client's stable per-instance identifier (matches the pipe connection and the server's connection registry).</param>
     /// <param name="ClientOpId">Client-generated op id, used to dedupe retries.</param>
     /// <param name="LayoutVersion">Layout version the client is editing against.</param>
     /// <param name="SheetIndex">Sheet index the op applies to.</param>
