@@ -19,7 +19,7 @@ public sealed class BackupStore
     public BackupStore(
         string root,
         int maxSwapsPerRoom = 5,
-        long maxBytesPerRoom = 52_428_800L * 5,
+        long maxBytesPerRoom = 250L * 1024 * 1024,
         long maxGlobalBytes = 5L * 1024 * 1024 * 1024)
     {
         _root = Path.GetFullPath(root);

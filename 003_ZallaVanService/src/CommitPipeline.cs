@@ -9,7 +9,7 @@ public sealed record OpJournalLine(string Type, CellEditOp EditOp) : IJournalLin
     /// <summary>
     /// The "op" type tag marks this line as an edit to replay rather than commit bookkeeping.
     /// </summary>
-    public static OpJournalLine For(CellEditOp editOp) => new("op", editOp);
+    public static OpJournalLine For(CellEditOp editOp) => new(JournalTypes.Op, editOp);
 }
 
 /// <summary>
@@ -37,7 +37,7 @@ public sealed record CommitIntent(
 public sealed record CommitIntentJournalLine(string Type, CommitIntent Intent)
     : IJournalLine
 {
-    public static CommitIntentJournalLine For(CommitIntent intent) => new("commit_intent", intent);
+    public static CommitIntentJournalLine For(CommitIntent intent) => new(JournalTypes.CommitIntent, intent);
 }
 
 /// <summary>Cancels a commit intent; written only after the publish definitely failed.</summary>
@@ -47,7 +47,7 @@ public sealed record CommitAbortedJournalLine(string Type, string CommitId)
     /// <summary>
     /// An abort carries only the commit id, which is matched against an earlier commit_intent line.
     /// </summary>
-    public static CommitAbortedJournalLine For(string commitId) => new("commit_aborted", commitId);
+    public static CommitAbortedJournalLine For(string commitId) => new(JournalTypes.CommitAborted, commitId);
 }
 
 /// <summary>
@@ -66,6 +66,6 @@ public sealed record RoomHeaderJournalLine(
         long currentLayoutVersion, long baseSnapshotSeq,
         string baseFileSha256, bool canonicalFileStale,
         IReadOnlyList<LayoutShift>? shiftHistory = null)
-        => new("room_header", currentLayoutVersion, baseSnapshotSeq,
+        => new(JournalTypes.Header, currentLayoutVersion, baseSnapshotSeq,
                baseFileSha256, canonicalFileStale, shiftHistory);
 }

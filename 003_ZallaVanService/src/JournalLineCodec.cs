@@ -36,10 +36,10 @@ public static class JournalLineCodec
             // line kinds still load.
             return typeEl.GetString() switch
             {
-                "op" => JsonSerializer.Deserialize<OpJournalLine>(json, ZallaVanJson.Options),
-                "commit_intent" => JsonSerializer.Deserialize<CommitIntentJournalLine>(json, ZallaVanJson.Options),
-                "commit_aborted" => JsonSerializer.Deserialize<CommitAbortedJournalLine>(json, ZallaVanJson.Options),
-                "room_header" => JsonSerializer.Deserialize<RoomHeaderJournalLine>(json, ZallaVanJson.Options),
+                JournalTypes.Op => JsonSerializer.Deserialize<OpJournalLine>(json, ZallaVanJson.Options),
+                JournalTypes.CommitIntent => JsonSerializer.Deserialize<CommitIntentJournalLine>(json, ZallaVanJson.Options),
+                JournalTypes.CommitAborted => JsonSerializer.Deserialize<CommitAbortedJournalLine>(json, ZallaVanJson.Options),
+                JournalTypes.Header => JsonSerializer.Deserialize<RoomHeaderJournalLine>(json, ZallaVanJson.Options),
                 _ => null
             };
         }

@@ -47,7 +47,7 @@ public sealed class NetFileEnumMonitor : IDisposable
         {
             // Level 3 asks for FILE_INFO_3 records, and uint.MaxValue as the preferred length lets
             // the call size the buffer to hold every entry.
-            var rc = Win32.NetFileEnum(null, null, null, 3, out var buf,
+            var rc = Win32.NetFileEnum(null, null, null, Win32.FileInfoLevel3, out var buf,
                 uint.MaxValue, out var read, out _, 0);
             // A nonzero status means buf was not handed back, which is why this return comes
             // before the try that frees it.
@@ -81,7 +81,7 @@ public sealed class NetFileEnumMonitor : IDisposable
                         name.StartsWith("~$",
                             StringComparison.OrdinalIgnoreCase)) continue;
                     // permissions: FILE_READ_DATA=0x1, FILE_WRITE_DATA=0x2.
-                    bool writable = (info.fi3_permissions & 2u) != 0;
+                    bool writable = (info.fi3_permissions & Win32.FilePermissionWrite) != 0;
                     if (writable)
                     {
                         _log.Warning(4010,

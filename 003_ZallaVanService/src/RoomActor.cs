@@ -250,7 +250,7 @@ public sealed class RoomActor : ISwapCallbacks
     /// </summary>
     private bool ExceedsOutboundFrameCap(CellEditOp op)
     {
-        const long Limit = 1024 * 1024;
+        const long Limit = FrameConstants.MaxPayloadBytes;
         // Limit is 1 MiB, that is 1,048,576 bytes, measured on the fully enveloped UTF-8 JSON and
         // not on the bare op.
         if (System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(ProtocolEnvelope.Create("SubmitCellOp", op), ZallaVanJson.Options).Length > Limit)

@@ -67,7 +67,7 @@ public static class ShareEnforcement
     /// </summary>
     public static bool IsCachingEnabled(string shareName)
     {
-        var rc = Win32.NetShareGetInfo(null, shareName, 1005, out var buf);
+        var rc = Win32.NetShareGetInfo(null, shareName, Win32.ShareInfo1005, out var buf);
         if (rc != 0)
         {
             return true; // fail closed
@@ -90,7 +90,7 @@ public static class ShareEnforcement
 
     public static string? LocalPathOfShare(string shareName)
     {
-        var rc = Win32.NetShareGetInfo(null, shareName, 2, out var buf);
+        var rc = Win32.NetShareGetInfo(null, shareName, Win32.ShareInfoLevel2, out var buf);
         if (rc != 0)
         {
             return null;

@@ -91,7 +91,7 @@ internal static class Win32
         var attributes = GetFileAttributesW(path);
         // When GetFileAttributesW fails it returns all ones. A missing or unreadable path
         // therefore counts as not a reparse point.
-        return attributes != uint.MaxValue && (attributes & FileAttributeReparsePoint) != 0;
+        return attributes != InvalidFileAttributes && (attributes & FileAttributeReparsePoint) != 0;
     }
 
     /// <summary>Resolve a path to its on-volume final path (SMB/share paths become UNC-canonical).

@@ -64,7 +64,7 @@ internal sealed class ServiceComponents(IEventLogger log, ZallaVan.Licensing.ILi
         _adminPipe = new AdminPipeServer(_licenses, _log);
         _adminPipe.Start();
         _log.Info(100,
-            $"ZallaVan service started; {settings.EnabledPaths.Length} enabled path(s); pipe {"ZallaVan"}; admin pipe {AdminPipeServer.PipeName}.");
+            $"ZallaVan service started; {settings.EnabledPaths.Length} enabled path(s); pipe {PipeServer.PipeName}; admin pipe {AdminPipeServer.PipeName}.");
     }
 
     public void Stop()
