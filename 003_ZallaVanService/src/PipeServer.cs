@@ -227,7 +227,7 @@ public sealed class PipeServer
                     // to the wrong user.
                     throw new UnauthorizedAccessException("impersonation level too low - fail closed");
                 }
-                author = new AuthorIdentity(identity.User.Value.ToString(), identity.Name);
+                author = new AuthorIdentity(identity.User.Value, identity.Name);
             }));
             Trace($"serve: identity {author.DisplayName}");
 
@@ -575,8 +575,8 @@ public sealed class PipeServer
                 // The join succeeded: leave the previous registration, unless this is a retry of the
                 // same join (same room, same instance), which keeps the earlier ClientReady.
                 if (!(previousRoom != null
-                    && System.String.Equals(previousRoom.RoomKey, newRoom.RoomKey, StringComparison.Ordinal)
-                    && System.String.Equals(previousInstanceId, join.ClientInstanceId, StringComparison.Ordinal)))
+                    && string.Equals(previousRoom.RoomKey, newRoom.RoomKey, StringComparison.Ordinal)
+                    && string.Equals(previousInstanceId, join.ClientInstanceId, StringComparison.Ordinal)))
                 {
                     if (previousRoom != null && previousInstanceId != null)
                     {

@@ -146,10 +146,10 @@ public sealed class RoomActor : ISwapCallbacks
             _state.ActiveEditors.Remove(clientInstanceId);
             nowZero = _state.ActiveEditors.Count == 0;
         }
-        // Auto-commit is offered only when the last editor leaves and the canonical file is
+        // The room is flagged for eviction only when the last editor leaves and the canonical file is
         // current and not quarantined.
-        var autoCommit = nowZero && !_state.CanonicalFileStale && !_state.Quarantined;
-        return new PresenceResult(PresenceSnapshot(), nowZero, autoCommit);
+        var roomEvicted = nowZero && !_state.CanonicalFileStale && !_state.Quarantined;
+        return new PresenceResult(PresenceSnapshot(), nowZero, roomEvicted);
     }
 
     private RoomPresenceEvent PresenceSnapshot()

@@ -300,14 +300,14 @@ public sealed class RoomContext : IDisposable
         {
             // If the handler produced no committer reply, waiting committers still get a Rejected
             // response with the current layout version and seq instead of hanging.
-            var reason = result.CommitterReply ?? ProtocolEnvelope.Create(
+            var committerReply = result.CommitterReply ?? ProtocolEnvelope.Create(
                 "CommitReady",
                 new CommitReadyResponse(RoomKey, commitId, CommitOutcome.Rejected,
                     Actor.CurrentLayoutVersion, Actor.CurrentSeq, "Swap aborted."));
             lock (replies)
                 foreach (var reply in replies)
                 {
-                    var personalized = reason with { CorrelationId = reply.CorrelationId };
+                    var personalized = committerReply with { CorrelationId = reply.CorrelationId };
                     reply.DirectSend?.Invoke(personalized);
                     reply.Source.TrySetResult(personalized);
                 }

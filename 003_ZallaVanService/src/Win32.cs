@@ -10,7 +10,7 @@ namespace ZallaVan.Service;
 internal static class Win32
 {
     public const uint ReplacefileIgnoreAcls = 0x00000004;
-    public const uint ReplacefileIgnoreMergerrors = 0x00000002;
+    public const uint ReplacefileIgnoreMergeErrors = 0x00000002;
     public const uint ReplacefileIgnoreUnavailable = 0x00000004;
 
     public const uint InvalidFileAttributes = uint.MaxValue;

@@ -105,7 +105,7 @@ public sealed class WindowsFileStore : IFileStore
                     // Cancellation is re-checked before each attempt.
                     ct.ThrowIfCancellationRequested();
                     // Returning true leaves the retry loop; the lambda's result is not used here.
-                    if (Win32.ReplaceFileW(CanonicalPath, staged, null, Win32.ReplacefileIgnoreMergerrors, 0, 0)) return true;
+                    if (Win32.ReplaceFileW(CanonicalPath, staged, null, Win32.ReplacefileIgnoreMergeErrors, 0, 0)) return true;
                     // Sampled immediately at the failing call, before anything
                     // below can clobber the thread-local error code.
                     int err = Marshal.GetLastWin32Error();
