@@ -3,7 +3,7 @@ using ZallaVan.Protocol;
 namespace ZallaVan.Service;
 
 /// <summary>
-/// Work items handed to the actor. Both pipe requests and UI actions use this single work-item type.
+/// Work items handed to the actor. Both pipe requests and host actions use this single work-item type.
 /// </summary>
 internal abstract record ActorWork
 {
@@ -33,7 +33,7 @@ internal abstract record ActorWork
         Action<ProtocolEnvelope>? DirectReplySend = null) : ActorWork;
 
     /// <summary>
-    /// A UI-initiated command that the actor runs on its own thread.
+    /// A host-initiated command that the actor runs on its own thread.
     /// </summary>
     /// <param name="Label">
     /// Short label describing the action.

@@ -7,7 +7,7 @@ using ZallaVan.Protocol;
 namespace ZallaVan.Service;
 
 /// <summary>
-/// \\.\pipe\ZallaVanAdmin (D14): SYSTEM + BUILTIN\Administrators only;
+/// \\.\pipe\ZallaVanAdmin: SYSTEM + BUILTIN\Administrators only;
 /// JSON-framed request/response:
 /// { command: "GetStatus"|"SetLicense", licenseKey? } -> AdminStatus / { ok, error }.
 /// Never writes NTFS, spawns processes, or touches published_path.
@@ -102,18 +102,18 @@ public sealed class AdminPipeServer
             // impersonation until data has been read from the pipe.
             var req = await FrameReader.ReadFrameAsync(pipe, timeoutCts.Token);
 
-            // AD1/U5 verify the caller is an Administrators-group member.
+            // Verify the caller is an Administrators-group member.
             var isAdmin = false;
             pipe.RunAsClient(() =>
             {
                 // openAsSelf opens the token under the service's own identity, since the
                 // impersonated client may lack the right to query it.
-                var tok = TokenInterop.OpenThreadToken(
+                var opened = TokenInterop.OpenThreadToken(
                     TokenInterop.GetCurrentThread(), TokenInterop.TOKEN_QUERY,
                     openAsSelf: true, out var hToken);
                 // Without an impersonation token the check refuses instead of falling back to the
                 // service's own token.
-                if (!tok) throw new UnauthorizedAccessException(
+                if (!opened) throw new UnauthorizedAccessException(
                     "no impersonated thread token on the admin pipe - fail closed");
                 try
                 {

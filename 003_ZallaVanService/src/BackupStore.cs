@@ -3,8 +3,8 @@ using System.Text.RegularExpressions;
 namespace ZallaVan.Service;
 
 /// <summary>
-/// Backup files inside the published_path tree under _zallavan\backups\&lt;room-hex&gt;\
-/// as original-&lt;utc&gt;-&lt;tag&gt;.xlsx / swap-&lt;utc&gt;-&lt;tag&gt;.xlsx (D9). Never touches the lock manager or locks.
+/// Backup files under the backups root (ServicePaths.BackupsDir) in &lt;room-hex&gt;\
+/// as original-&lt;utc&gt;-&lt;tag&gt;.xlsx / swap-&lt;utc&gt;-&lt;tag&gt;.xlsx. Never touches the lock manager or locks.
 /// </summary>
 public sealed class BackupStore
 {
@@ -125,7 +125,7 @@ public sealed class BackupStore
         if (!Directory.Exists(_root)) return;
         foreach (var room in Directory.GetDirectories(_root)) Prune(Path.GetFileName(room));
 
-        // Global cap: delete oldest overall until under cap. Track files that failed to delete so the loop makes progress instead of livelocking on the same untouchable file (U4).
+        // Global cap: delete oldest overall until under cap. Track files that failed to delete so the loop makes progress instead of livelocking on the same untouchable file.
         var failedDeletes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Sizes are recomputed on every pass, and a file whose size cannot be read counts as zero.
         while (Directory.GetFiles(_root, "*", SearchOption.AllDirectories).Sum(f =>

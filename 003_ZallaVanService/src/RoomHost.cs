@@ -209,7 +209,7 @@ public sealed class RoomHost : IDisposable
     internal void RequestEviction(RoomContext room)
     {
         if (room.HasConnectedClients) return;
-        // Off the pipe path: the on-actor callback would block for 30 s if a member were
+        // Off the pipe path: the on-actor callback would block for 20 s if a member were
         // mid-request, and a storm of concurrent disconnects would consume pool threads.
         _ = Task.Run(() => TryEvictRoom(room));
     }

@@ -6,8 +6,8 @@ namespace ZallaVan.Service;
 public enum SwapFailureKind
 {
     /// <summary>
-    /// Only the worker shown below reports StagedFileMissing, ShaMismatch, WorkbookValidation,
-    /// Timeout and ReplaceFailed. Any other kind has to come from elsewhere.
+    /// Only DiskSwapWorker reports StagedFileMissing, ShaMismatch, WorkbookValidation and
+    /// ReplaceFailed; it and RoomActor report Timeout. Any other kind has to come from elsewhere.
     /// </summary>
     StagedFileMissing,
     ShaMismatch,
@@ -42,8 +42,8 @@ public sealed record SwapJob(
     object? ReplaceGate = null);
 
 /// <summary>
-/// Seam over the final-swap commit's filesystem access. The daemon uses a real
-/// <see cref="LocalFileStore"/>; other implementations can stand in for the OS filesystem.
+/// Seam over the final-swap commit's filesystem access. The service uses a
+/// <see cref="WindowsFileStore"/>; other implementations can stand in for the OS filesystem.
 /// </summary>
 public interface IFileStore
 {

@@ -60,7 +60,7 @@ internal sealed class ServiceComponents(IEventLogger log, ZallaVan.Licensing.ILi
         _monitor.Start();
         _pipe = new PipeServer(_host, settings.ToServiceConfig(), _log, false);
         _pipe.Start();
-        // D14: ZallaVanAdmin pipe (SYSTEM + BUILTIN\Administrators only).
+        // ZallaVanAdmin pipe (SYSTEM + BUILTIN\Administrators only).
         _adminPipe = new AdminPipeServer(_licenses, _log);
         _adminPipe.Start();
         _log.Info(100,
