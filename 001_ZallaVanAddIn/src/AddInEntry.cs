@@ -74,11 +74,7 @@ public sealed partial class AddInEntry : IExcelAddIn
                 lock (_gate) _fallbackReopenPaths.Add(originalFullName);
                 try
                 {
-                    _app.Workbooks.Open(originalFullName,
-                        Type.Missing, Type.Missing, Type.Missing, Type.Missing,
-                        Type.Missing, Type.Missing, Type.Missing, Type.Missing,
-                        Type.Missing, Type.Missing, Type.Missing, Type.Missing,
-                        Type.Missing, Type.Missing);
+                    _app.Workbooks.Open(originalFullName);
                 }
                 catch (Exception ex)
                 {
@@ -132,7 +128,7 @@ public sealed partial class AddInEntry : IExcelAddIn
             if (!app.Ready) return true;
             // Control id 18 is read as the Open command; when it is disabled Excel is treated as
             // modal.
-            if (app.CommandBars.FindControl(Type.Missing, 18, Type.Missing, Type.Missing) is { } c
+            if (app.CommandBars.FindControl(Id: 18) is { } c
                 && !c.Enabled)
                 return true;
         }
@@ -251,7 +247,7 @@ public sealed partial class AddInEntry : IExcelAddIn
                         try
                         {
                             _app?.Dialogs[ExcelMs.XlBuiltInDialog.xlDialogSaveAs]
-                                .Show(Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                                .Show();
                         }
                         catch (Exception dex)
                         {

@@ -40,7 +40,7 @@ public sealed partial class RoomSession : IDisposable
     private readonly ConnectionGeneration _connectionGeneration = new();
 
     /// <summary>Gate that records a pending peer reload and decides when it is due.</summary>
-    private readonly IdleReloadGate _reloadGate = new((TimeProvider?)null);
+    private readonly IdleReloadGate _reloadGate = new();
 
     private readonly Excel.Application _app;
 
@@ -794,12 +794,12 @@ public sealed partial class RoomSession : IDisposable
             {
                 // 0x800AC472 is treated as "Excel busy" on its own. 0x800A03EC is ambiguous, so it
                 // only counts as transient when Excel is also modal or busy right now.
-                if (com.HResult == unchecked((int)0x800AC472))
+                if (com.HResult == ComApplyErrorClassifier.HResultVbaIgnoreBusy)
                 {
                     return true;
                 }
 
-                if (com.HResult == unchecked((int)0x800A03EC))
+                if (com.HResult == ComApplyErrorClassifier.HResultExcelRuntime1004)
                 {
                     return ComApplyErrorClassifier.IsTransientEditBusy(com.HResult, ExcelModalOrBusy());
                 }
@@ -1041,7 +1041,7 @@ public sealed partial class RoomSession : IDisposable
         catch (Exception ex)
         {
             AddInLog.Error(
-                $"sheet-change capture failed on {sheet.Name}:{target.get_Address(false, false, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing)}: {ex}");
+                $"sheet-change capture failed on {sheet.Name}:{target.get_Address(false, false, Excel.XlReferenceStyle.xlA1)}: {ex}");
         }
     }
 
@@ -1278,7 +1278,7 @@ public sealed partial class RoomSession : IDisposable
         try
         {
             object formulaFlag = cell.HasFormula;
-            hasFormula = formulaFlag is bool flag && flag;
+            hasFormula = formulaFlag is true;
         }
         catch
         {
@@ -1856,7 +1856,7 @@ public sealed partial class RoomSession : IDisposable
                 var selected = window.RangeSelection;
                 if (selected is not null)
                 {
-                    selection = selected.get_Address(false, false, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing);
+                    selection = selected.get_Address(false, false, Excel.XlReferenceStyle.xlA1);
                 }
             }
 
@@ -1889,7 +1889,7 @@ public sealed partial class RoomSession : IDisposable
                 {
                     try
                     {
-                        active.get_Range(vp.SelectionAddress, Type.Missing).Select();
+                        active.get_Range(vp.SelectionAddress).Select();
                     }
                     catch
                     {
