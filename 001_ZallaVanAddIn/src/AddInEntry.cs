@@ -164,12 +164,12 @@ public sealed partial class AddInEntry : IExcelAddIn
             {
                 // No session yet: if this workbook is being promoted, remember that it was edited
                 // while the promotion was running.
-                string pausedPath = wb.FullName;
+                string fullName = wb.FullName;
                 lock (_gate)
                 {
                     // Edits are recorded only for paths currently being promoted; edits to
                     // unrelated unshared workbooks are ignored.
-                    if (_promotingPaths.Contains(pausedPath)) _editedDuringPromotion.Add(pausedPath);
+                    if (_promotingPaths.Contains(fullName)) _editedDuringPromotion.Add(fullName);
                 }
             }
         }

@@ -210,17 +210,17 @@ public static class SessionMaintenance
     private static string? FindBestRecoveryCandidate(string sessionDir, string recordedName)
     {
         string committed = Path.Combine(sessionDir, "last-save.xlsx");
-        string? recoveryWindow = string.IsNullOrWhiteSpace(recordedName)
+        string? recorded = string.IsNullOrWhiteSpace(recordedName)
             ? null
             : Path.Combine(sessionDir, Path.GetFileName(recordedName));
 
         // When both files exist the newer write wins, and a tie goes to the recorded workbook.
-        if (recoveryWindow is not null && File.Exists(recoveryWindow) && File.Exists(committed))
-            return File.GetLastWriteTimeUtc(recoveryWindow) >= File.GetLastWriteTimeUtc(committed)
-                ? recoveryWindow
+        if (recorded is not null && File.Exists(recorded) && File.Exists(committed))
+            return File.GetLastWriteTimeUtc(recorded) >= File.GetLastWriteTimeUtc(committed)
+                ? recorded
                 : committed;
-        if (recoveryWindow is not null && File.Exists(recoveryWindow))
-            return recoveryWindow;
+        if (recorded is not null && File.Exists(recorded))
+            return recorded;
         if (File.Exists(committed))
             return committed;
 
