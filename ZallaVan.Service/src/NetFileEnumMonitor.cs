@@ -36,7 +36,7 @@ public sealed class NetFileEnumMonitor : IDisposable
         // logged.
         if (now - _lastMonitorErrorUtc < TimeSpan.FromHours(1)) return;
         _lastMonitorErrorUtc = now;
-        _log.Warning(4010, $"unmanaged-writer monitor degraded: {detail}");
+        _log.Warning((int)EventId.UnmanagedWriter, $"unmanaged-writer monitor degraded: {detail}");
     }
 
     public void Dispose() => _timer?.Dispose();
@@ -84,7 +84,7 @@ public sealed class NetFileEnumMonitor : IDisposable
                     bool writable = (info.fi3_permissions & Win32.FilePermissionWrite) != 0;
                     if (writable)
                     {
-                        _log.Warning(4010,
+                        _log.Warning((int)EventId.UnmanagedWriter,
                             $"unmanaged SMB write handle: user={info.fi3_username} path={path} fileId={info.fi3_id} (Excel may be running with a disabled ZallaVan add-in).");
                     }
                 }

@@ -278,7 +278,7 @@ public sealed class RoomContext : IDisposable
             return;
         var result = _systemHandler.CompleteSwap(commitId);
         DeliverSwapResult(result, commitId);
-        _host.Logger.Info(310, $"room {RoomKey[..12]}: swap {commitId} completed in actor cycle; layout v{Actor.CurrentLayoutVersion}.");
+        _host.Logger.Info((int)EventId.SwapCompleted, $"room {RoomKey[..12]}: swap {commitId} completed in actor cycle; layout v{Actor.CurrentLayoutVersion}.");
     }
 
     /// <summary>
@@ -291,7 +291,7 @@ public sealed class RoomContext : IDisposable
             return;
         var result = _systemHandler.AbortSwap(commitId, failure);
         DeliverSwapResult(result, commitId);
-        _host.Logger.Warning(311, $"room {RoomKey[..12]}: swap {commitId} rolled back ({failure.Kind}: {failure.Detail}).");
+        _host.Logger.Warning((int)EventId.SwapRolledBack, $"room {RoomKey[..12]}: swap {commitId} rolled back ({failure.Kind}: {failure.Detail}).");
     }
 
     private void DeliverSwapResult(SwapDispatchResult result, string commitId)
@@ -336,7 +336,7 @@ public sealed class RoomContext : IDisposable
                         send(broadcast);
         }
         if (result.Quarantined)
-            _host.Logger.Error(5000,
+            _host.Logger.Error((int)EventId.JournalQuarantined,
                 $"room {RoomKey[..12]} quarantined: swap {commitId} unresolved (disk hash matches neither intent nor base).");
     }
 
@@ -407,7 +407,7 @@ public sealed class RoomContext : IDisposable
                 _originalCaptured = true;
             }
             Locks.Activate(RoomKey, CanonicalPath, Actor.CanonicalFileStale);
-            _host.Logger.Info(200, $"room {RoomKey[..12]} lock activated on {CanonicalPath} (stale={Actor.CanonicalFileStale}).");
+            _host.Logger.Info((int)EventId.RoomActivated, $"room {RoomKey[..12]} lock activated on {CanonicalPath} (stale={Actor.CanonicalFileStale}).");
         });
     }
 

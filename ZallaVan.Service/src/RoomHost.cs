@@ -75,7 +75,7 @@ public sealed class RoomHost : IDisposable
         // impersonation, where early-failure paths see the CLIENT identity.
         string canonical;
         try { canonical = ShareEnforcement.CanonicalLocalPath(join.ShareName, join.RelativePath); }
-        catch (Exception ex) { _log.Warning(5011, $"join refused: {ex.Message}"); error = new ProtocolError("NotEnabled", "path not eligible", IsRetryable: false); return null; }
+        catch (Exception ex) { _log.Warning((int)EventId.PathNotEnabled, $"join refused: {ex.Message}"); error = new ProtocolError("NotEnabled", "path not eligible", IsRetryable: false); return null; }
         PipeServer.Trace($"host: canonical={canonical}");
         var refusal = ShareEnforcement.Check(join.ShareName, join.RelativePath, canonical,
             EnabledPaths, RequireCachingModeNone);
@@ -148,7 +148,7 @@ public sealed class RoomHost : IDisposable
                 actor = recovered.Actor;
                 if (recovered.Report.Quarantined)
                 {
-                    _log.Error(5000, $"room {key[..12]}: journal quarantined during recovery ({recovered.Report.Error}).");
+                    _log.Error((int)EventId.JournalQuarantined, $"room {key[..12]}: journal quarantined during recovery ({recovered.Report.Error}).");
                 }
             }
             else
@@ -163,7 +163,7 @@ public sealed class RoomHost : IDisposable
             // join can never observe the room without its license attribution.
             onAcquired?.Invoke(context);
             _rooms[key] = context;
-            _log.Info(200, $"room {key[..12]} activated for {author.DisplayName} on {canonical}.");
+            _log.Info((int)EventId.RoomActivated, $"room {key[..12]} activated for {author.DisplayName} on {canonical}.");
             return context;
         }
     }
@@ -193,10 +193,10 @@ public sealed class RoomHost : IDisposable
         switch (refusal)
         {
             case ActivationRefusal.ShareCachingEnabled:
-                _log.Warning(5010, $"room refused on share {shareName}: client-side caching enabled. Run: Set-SmbShare -Name {shareName} -CachingMode None");
+                _log.Warning((int)EventId.ShareCachingRefused, $"room refused on share {shareName}: client-side caching enabled. Run: Set-SmbShare -Name {shareName} -CachingMode None");
                 return new ProtocolError("ShareCachingEnabled", "share " + shareName + " has client-side caching enabled", IsRetryable: false);
             default:
-                _log.Info(5011, $"room refused: {refusal} for {canonical}");
+                _log.Info((int)EventId.PathNotEnabled, $"room refused: {refusal} for {canonical}");
                 return new ProtocolError("NotEnabled", "path not enabled for ZallaVan", IsRetryable: false);
         }
     }
@@ -245,9 +245,9 @@ public sealed class RoomHost : IDisposable
                 _rooms.TryRemove(room.RoomKey, out _);
                 disposeAfterLeavingGate = true;
             }
-            _log.Info(201, $"room {room.RoomKey[..12]} evicted; lock released.");
+            _log.Info((int)EventId.RoomEvicted, $"room {room.RoomKey[..12]} evicted; lock released.");
         }
-        catch (Exception ex) { _log.Warning(201, $"room {room.RoomKey[..12]} eviction failed: {ex.Message}"); }
+        catch (Exception ex) { _log.Warning((int)EventId.RoomEvicted, $"room {room.RoomKey[..12]} eviction failed: {ex.Message}"); }
         finally
         {
             if (disposeAfterLeavingGate) room.Dispose();

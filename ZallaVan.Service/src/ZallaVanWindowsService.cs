@@ -63,7 +63,7 @@ internal sealed class ServiceComponents(IEventLogger log, ZallaVan.Licensing.ILi
         // ZallaVanAdmin pipe (SYSTEM + BUILTIN\Administrators only).
         _adminPipe = new AdminPipeServer(_licenses, _log);
         _adminPipe.Start();
-        _log.Info(100,
+        _log.Info((int)EventId.ServiceStarted,
             $"ZallaVan service started; {settings.EnabledPaths.Length} enabled path(s); pipe {PipeServer.PipeName}; admin pipe {AdminPipeServer.PipeName}.");
     }
 
@@ -75,6 +75,6 @@ internal sealed class ServiceComponents(IEventLogger log, ZallaVan.Licensing.ILi
         _adminPipe?.Stop();
         _monitor?.Dispose();
         _host?.Dispose();
-        _log.Info(101, "ZallaVan service stopped (locks deliberately retained; journal durable).");
+        _log.Info((int)EventId.ServiceStopped, "ZallaVan service stopped (locks deliberately retained; journal durable).");
     }
 }
